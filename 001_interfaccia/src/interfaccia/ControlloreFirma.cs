@@ -372,7 +372,7 @@ namespace WelraRia.Agent.Interfaccia
                         pronta.Impronte,
                         Vista.Handle,
                         FirmatarioWindows.ContestoPredefinito(totale),
-                        ModalitaChiave.PerFirma,
+                        ModalitaChiave.PreferisciCng,
                         indice =>
                         {
                             tempi.PrimaDelDocumento(indice);

@@ -19,7 +19,7 @@ namespace WelraRia.Agent.Comune
         private const string Schema = "welraria://";
 
         private static readonly Regex Forma = new Regex(
-            @"\A[Ss][Ee][Pp][Aa][Ss][Ii][Gg][Nn]://(?<alias>[a-z0-9](?:[a-z0-9-]{0,30}[a-z0-9])?)/(?<codice>[0-9A-HJKMNP-TV-Za-hjkmnp-tv-z]{26})\?o=(?<o>[1-9][0-9]{0,7}\.[0-9a-f]{64}(?:~[1-9][0-9]{0,7}\.[0-9a-f]{64}){0,9})\z",
+            @"\A[Ww][Ee][Ll][Rr][Aa][Rr][Ii][Aa]://(?<alias>[a-z0-9](?:[a-z0-9-]{0,30}[a-z0-9])?)/(?<codice>[0-9A-HJKMNP-TV-Za-hjkmnp-tv-z]{26})\?o=(?<o>[1-9][0-9]{0,7}\.[0-9a-f]{64}(?:~[1-9][0-9]{0,7}\.[0-9a-f]{64}){0,9})\z",
             RegexOptions.CultureInvariant,
             TimeSpan.FromSeconds(1));
 

@@ -115,7 +115,7 @@ namespace WelraRia.Agent.Comune
             if (oid == "1.2.840.113549.1.1.1")
             {
                 bit = BitModuloRsa(chiave);
-                return bit < BitMinimiRsa ? AlgoritmoFirma.NonAmmesso : AlgoritmoFirma.Rsa;
+                return bit < BitMinimiRsa ? AlgoritmoFirma.NonAmmesso : AlgoritmoFirma.RsaPkcs1Sha256;
             }
             if (oid == "1.2.840.10045.2.1" && algoritmo.HasData &&
                 algoritmo.PeekTag() == Asn1Tag.ObjectIdentifier)

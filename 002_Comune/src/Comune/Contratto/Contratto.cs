@@ -183,4 +183,113 @@ namespace WelraRia.Agent.Comune.Contratto
         [DataMember(Name = "sha256", EmitDefaultValue = false)]
         public string Sha256 { get; set; }
     }
+
+    /// <summary>
+    /// Vincoli della richiesta: gli algoritmi ammessi, coi nomi di <see cref="AlgoritmoFirma"/>.
+    /// </summary>
+    [DataContract]
+    public sealed class VincoliFirma
+    {
+        [DataMember(Name = "algoritmi", EmitDefaultValue = false)]
+        public List<string> Algoritmi { get; set; }
+    }
+
+    /// <summary>
+    /// Apertura della sessione: il codice monouso del link.
+    /// </summary>
+    [DataContract]
+    public sealed class AperturaSessione
+    {
+        [DataMember(Name = "codice", EmitDefaultValue = false)]
+        public string Codice { get; set; }
+    }
+
+    /// <summary>
+    /// Richiesta di preparazione: il certificato scelto, DER in Base64.
+    /// </summary>
+    [DataContract]
+    public sealed class RichiestaPreparazione
+    {
+        [DataMember(Name = "certificato", EmitDefaultValue = false)]
+        public string Certificato { get; set; }
+    }
+
+    /// <summary>
+    /// Documenti preparati dal gateway per il certificato scelto.
+    /// </summary>
+    [DataContract]
+    public sealed class PreparazioneAgente
+    {
+        [DataMember(Name = "idPreparazione", EmitDefaultValue = false)]
+        public string IdPreparazione { get; set; }
+
+        [DataMember(Name = "documenti", EmitDefaultValue = false)]
+        public List<DocumentoPreparato> Documenti { get; set; }
+    }
+
+    /// <summary>
+    /// Un documento preparato: dimensione, ByteRange e attributi firmati (SET DER in Base64).
+    /// Il PDF si scarica a parte.
+    /// </summary>
+    [DataContract]
+    public sealed class DocumentoPreparato
+    {
+        [DataMember(Name = "numero", EmitDefaultValue = false)]
+        public int Numero { get; set; }
+
+        [DataMember(Name = "dimensione", EmitDefaultValue = false)]
+        public long Dimensione { get; set; }
+
+        [DataMember(Name = "byteRange", EmitDefaultValue = false)]
+        public List<long> ByteRange { get; set; }
+
+        [DataMember(Name = "attributi", EmitDefaultValue = false)]
+        public string Attributi { get; set; }
+    }
+
+    /// <summary>
+    /// Le firme grezze in Base64, nell'ordine dei documenti.
+    /// </summary>
+    [DataContract]
+    public sealed class ConsegnaFirme
+    {
+        [DataMember(Name = "firme", EmitDefaultValue = false)]
+        public List<string> Firme { get; set; }
+    }
+
+    /// <summary>
+    /// Rifiuto della richiesta col suo motivo.
+    /// </summary>
+    [DataContract]
+    public sealed class RifiutoAgente
+    {
+        [DataMember(Name = "motivo", EmitDefaultValue = false)]
+        public string Motivo { get; set; }
+    }
+
+    /// <summary>
+    /// Dove scaricare l'agente aggiornato: la pagina oppure il testo del pacchetto.
+    /// </summary>
+    [DataContract]
+    public sealed class VersioniAgente
+    {
+        [DataMember(Name = "paginaDownload", EmitDefaultValue = false)]
+        public string PaginaDownload { get; set; }
+
+        [DataMember(Name = "pacchetto", EmitDefaultValue = false)]
+        public string Pacchetto { get; set; }
+    }
+
+    /// <summary>
+    /// Corpo di una risposta d'errore del gateway.
+    /// </summary>
+    [DataContract]
+    public sealed class ErroreGateway
+    {
+        [DataMember(Name = "codice", EmitDefaultValue = false)]
+        public string Codice { get; set; }
+
+        [DataMember(Name = "messaggio", EmitDefaultValue = false)]
+        public string Messaggio { get; set; }
+    }
 }

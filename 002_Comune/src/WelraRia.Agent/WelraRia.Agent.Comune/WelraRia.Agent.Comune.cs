@@ -17,7 +17,7 @@ namespace WelraRia.Agent.Comune
             if (messageDigest == null) throw new ArgumentNullException("messageDigest");
             if (certificato == null) throw new ArgumentNullException("certificato");
             if (messageDigest.Length != 32) throw new ArgumentException("Il messageDigest deve essere uno SHA-256 di 32 byte.", "messageDigest");
-            if (certificato.Algoritmo == AlgoritmoFirma.No) throw new FirmaBloccataException(MotivoBlocco.AlgoritmoNonAmmesso);
+            if (certificato.Algoritmo == AlgoritmoFirma.NonAmmesso) throw new FirmaBloccataException(MotivoBlocco.AlgoritmoNonAmmesso);
 
             AsnWriter scrittore = new AsnWriter(AsnEncodingRules.DER);
             using (scrittore.PushSetOf())
@@ -321,10 +321,10 @@ namespace WelraRia.Agent.Comune
             if (firma == null) throw new ArgumentNullException("firma");
 
             InfoCertificato info = InfoCertificato.Da(certificato);
-            if (info.Algoritmo == AlgoritmoFirma.No) throw new FirmaBloccataException(MotivoBlocco.AlgoritmoNonAmmesso, documento);
+            if (info.Algoritmo == AlgoritmoFirma.NonAmmesso) throw new FirmaBloccataException(MotivoBlocco.AlgoritmoNonAmmesso, documento);
             bool valida;
             try {
-                valida = info.Algoritmo == AlgoritmoFirma.Rsa
+                valida = info.Algoritmo == AlgoritmoFirma.RsaPkcs1Sha256
                     ? VerificaRsa(certificato, improntaSha256, firma, documento)
                     : VerificaEcdsa(certificato, info.Algoritmo, improntaSha256, firma, documento);
             } catch (CryptographicException causa) {
@@ -336,7 +336,7 @@ namespace WelraRia.Agent.Comune
         {
             using (RSA chiave = certificato.GetRSAPublicKey())
             {
-                if (chiave == null) throw new FirmaBloccataException(MotivoBlocco.CertificatoNonLeggibile, documento);
+                if (chiave == null) throw new FirmaBloccataException(MotivoBlocco.CertificatoNonValido, documento);
                 if (firma.Length != (chiave.KeySize + 7) / 8) throw new FirmaBloccataException(MotivoBlocco.FirmaFormato, documento);
                 return chiave.VerifyHash(impronta, firma, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
             }
@@ -346,7 +346,7 @@ namespace WelraRia.Agent.Comune
             int k = LunghezzaCoordinata(alg, documento);
             using (ECDsa chiave = certificato.GetECDsaPublicKey())
             {
-                if (chiave == null) throw new FirmaBloccataException(MotivoBlocco.CertificatoNonLeggibile, documento);
+                if (chiave == null) throw new FirmaBloccataException(MotivoBlocco.CertificatoNonValido, documento);
                 if (firma.Length != 2 * k) throw new FirmaBloccataException(MotivoBlocco.FirmaFormato, documento);
                 return chiave.VerifyHash(impronta, firma);
             }

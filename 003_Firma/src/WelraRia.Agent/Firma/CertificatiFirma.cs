@@ -107,7 +107,7 @@ public static class CertificatiFirma
         catch (Exception e) when (Illeggibile(e))
         {
             esaminato = controllaQui
-                ? new CertificatoEsaminato(MotivoCertificato.NonIdentificato, AlgoritmoFirma.Nessuno,
+                ? new CertificatoEsaminato(MotivoCertificato.NonLeggibile, AlgoritmoFirma.NonAmmesso,
                                            0, false, false, chiave?.Provider ?? string.Empty, chiave?.Cng ?? false,
                                            null, 0)
                 : null;

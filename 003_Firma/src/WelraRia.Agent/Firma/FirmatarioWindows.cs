@@ -99,11 +99,11 @@ public static class FirmatarioWindows
     {
         switch (info.Algoritmo)
         {
-            case AlgoritmoFirma.Rsa:
+            case AlgoritmoFirma.RsaPkcs1Sha256:
                 return (info.BitChiave + 7) / 8;
-            case AlgoritmoFirma.Ecc256:
+            case AlgoritmoFirma.EcdsaP256:
                 return 64;
-            case AlgoritmoFirma.EccP384:
+            case AlgoritmoFirma.EcdsaP384:
                 return 96;
             default:
                 return 0;
@@ -134,7 +134,7 @@ public static class FirmatarioWindows
         int lunghezza;
         // RSA: padding PKCS#1 su SHA-256. ECDSA: senza padding.
         int esito;
-        if (algoritmo == AlgoritmoFirma.Rsa)
+        if (algoritmo == AlgoritmoFirma.RsaPkcs1Sha256)
         {
             var padding = new BCRYPT_PKCS1_PADDING_INFO { pszAlgId = "SHA256" };
             esito = NCrypt.NCryptSignHash(chiave, ref padding, impronta, impronta.Length,

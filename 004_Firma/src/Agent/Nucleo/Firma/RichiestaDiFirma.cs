@@ -53,7 +53,7 @@ namespace WelraRia.Agent.Nucleo.Firma
 
         /// <summary>Se il certificato di chi firma ha un algoritmo che valga per questa richiesta.</summary>
         public bool AlgoritmoAmmesso(AlgoritmoFirma algoritmo) =>
-            algoritmo != AlgoritmoFirma.Nessuno && AlgoritmiAmmessi.Contains(algoritmo);
+            algoritmo != AlgoritmoFirma.NonAmmesso && AlgoritmiAmmessi.Contains(algoritmo);
     }
 
     /// <summary>Un certificato presentato a colpo d'occhio: titolare, emittente e codice fiscale insieme al tipo
