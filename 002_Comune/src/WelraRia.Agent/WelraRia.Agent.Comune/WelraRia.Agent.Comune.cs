@@ -344,12 +344,20 @@ namespace WelraRia.Agent.Comune
         private static bool VerificaEcdsa(X509Certificate2 certificato, AlgoritmoFirma alg, byte[] impronta, byte[] firma, int? documento)
         {
             int k = LunghezzaCoordinata(alg, documento);
+#if MONO
+            // Mono non ha ECDsa: la stessa verifica passa a BouncyCastle, sulla chiave pubblica del certificato.
+            if (firma.Length != 2 * k) throw new FirmaBloccataException(MotivoBlocco.FirmaFormato, documento);
+            var verificatore = new Org.BouncyCastle.Crypto.Signers.ECDsaSigner();
+            verificatore.Init(false, new Org.BouncyCastle.X509.X509CertificateParser().ReadCertificate(certificato.RawData).GetPublicKey());
+            return verificatore.VerifySignature(impronta, new Org.BouncyCastle.Math.BigInteger(1, firma, 0, k), new Org.BouncyCastle.Math.BigInteger(1, firma, k, k));
+#else
             using (ECDsa chiave = certificato.GetECDsaPublicKey())
             {
                 if (chiave == null) throw new FirmaBloccataException(MotivoBlocco.CertificatoNonValido, documento);
                 if (firma.Length != 2 * k) throw new FirmaBloccataException(MotivoBlocco.FirmaFormato, documento);
                 return chiave.VerifyHash(impronta, firma);
             }
+#endif
         }
         private static int LunghezzaCoordinata(AlgoritmoFirma alg, int? documento = null)
         {
