@@ -17,6 +17,7 @@ using Org.BouncyCastle.Math;
 using Org.BouncyCastle.OpenSsl;
 using Org.BouncyCastle.Security;
 using Org.BouncyCastle.X509;
+using Org.BouncyCastle.X509.Extension;
 
 namespace WelraRia.Agent.Tests
 {
@@ -59,6 +60,9 @@ namespace WelraRia.Agent.Tests
             certificato.SetNotBefore(da ?? DateTime.UtcNow.AddDays(-1));
             certificato.SetNotAfter(a ?? DateTime.UtcNow.AddDays(365));
             certificato.SetPublicKey(coppia.Public);
+            // Senza SKI il magazzino di Mono rifiuta i certificati ECDSA.
+            certificato.AddExtension(X509Extensions.SubjectKeyIdentifier, false,
+                X509ExtensionUtilities.CreateSubjectKeyIdentifier(coppia.Public));
             certificato.AddExtension(X509Extensions.KeyUsage, true,
                 new KeyUsage(nonRipudio ? KeyUsage.NonRepudiation : KeyUsage.DigitalSignature));
             if (eku != null)
