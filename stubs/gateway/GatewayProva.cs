@@ -128,10 +128,14 @@ namespace WelraRia.Gateway.Prova
                     stato = s;
                     corpo = Json(new ErroreGateway { Codice = c, Messaggio = errore.Message });
                 }
-                contesto.Response.StatusCode = stato;
-                contesto.Response.ContentLength64 = corpo.Length;
-                contesto.Response.OutputStream.Write(corpo, 0, corpo.Length);
-                contesto.Response.Close();
+                try
+                {
+                    contesto.Response.StatusCode = stato;
+                    contesto.Response.ContentLength64 = corpo.Length;
+                    contesto.Response.OutputStream.Write(corpo, 0, corpo.Length);
+                    contesto.Response.Close();
+                }
+                catch (Exception) { } // l'agente ha gia' chiuso la connessione
             }
         }
 

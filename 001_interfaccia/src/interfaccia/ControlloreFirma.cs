@@ -388,6 +388,8 @@ namespace WelraRia.Agent.Interfaccia
                         CampoLog.HResult(errore.CodiceWindows),
                         CampoLog.Numero("documento", errore.Documento ?? 0),
                         CampoLog.Durata(cronometro.Elapsed));
+                    // La carta ha finito: la pagina mostrata deve restare usabile.
+                    Occupato = false;
                     Fase = FaseFirma.Pronti;
                     Vista.MostraPronti(pronta, TestiInterfaccia.Errore(errore.MessaggioUtente));
                     return;
@@ -395,6 +397,7 @@ namespace WelraRia.Agent.Interfaccia
                 catch (FirmaBloccataException errore)
                 {
                     RegistroLocaleEstensioni.Errore(registro, "firma.carta", CampoLog.Motivo(errore.Motivo));
+                    Occupato = false;
                     Concludi(DaEsito(Esito.DaBlocco(errore)));
                     return;
                 }

@@ -70,7 +70,12 @@ namespace WelraRia.Agent.Interfaccia
                 Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right,
                 AutoSize = true,
                 AutoSizeMode = AutoSizeMode.GrowAndShrink,
+#if !MONO
                 WrapContents = true,
+#else
+                // Mono misura la riga che va a capo sulla larghezza che ha, non su quella che le serve.
+                WrapContents = false,
+#endif
                 FlowDirection = FlowDirection.LeftToRight,
                 Margin = new Padding(0, 12, 0, 4),
                 AccessibleName = nome,
@@ -107,7 +112,11 @@ namespace WelraRia.Agent.Interfaccia
         /// </summary>
         public static Bitmap IconaDiSistema(Icon icona, Control riferimento)
         {
+#if !MONO
             int dimensione = riferimento.LogicalToDeviceUnits(32);
+#else
+            int dimensione = 32;
+#endif
             using (var versione = new Icon(icona, dimensione, dimensione))
             {
                 return versione.ToBitmap();

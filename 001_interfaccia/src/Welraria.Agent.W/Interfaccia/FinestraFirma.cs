@@ -538,11 +538,13 @@ namespace WelraRia.Agent.Interfaccia
             }
         }
 
+#if !MONO
         protected override void OnDpiChanged(DpiChangedEventArgs e)
         {
             base.OnDpiChanged(e);
             AggiornaMarchio();
         }
+#endif
 
         protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
         {
@@ -905,7 +907,11 @@ namespace WelraRia.Agent.Interfaccia
         private void AggiornaMarchio()
         {
             Image? vecchio = marchio.Image;
+#if !MONO
             int lato = LogicalToDeviceUnits(MarchioLogico);
+#else
+            int lato = MarchioLogico;
+#endif
             marchio.Image = IconaAgente.Immagine(lato);
             vecchio?.Dispose();
         }
