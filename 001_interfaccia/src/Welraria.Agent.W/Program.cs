@@ -30,12 +30,23 @@ namespace WelraRia.Agent
                     MessaggiTraIstanze.Invia(partenza.Errore == null
                         ? RichiestaSecondaIstanza.NuovoLink
                         : RichiestaSecondaIstanza.Mostra);
-                    return;
+                    if (partenza.Errore != null) return;
+
+                    // Una firma conclusa chiude la sua finestra e lascia il mutex: il nuovo link si apre qui.
+                    try
+                    {
+                        if (!unica.WaitOne(TimeSpan.FromSeconds(5))) return;
+                    }
+                    catch (AbandonedMutexException)
+                    {
+                        // La prima istanza è finita senza lasciarlo: ora è di questa.
+                    }
                 }
 
                 Application.EnableVisualStyles();
                 Application.SetCompatibleTextRenderingDefault(false);
                 Application.Run(new FinestraFirma(partenza, registro));
+                unica.ReleaseMutex();
             }
         }
 

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using WelraRia.Agent.Comune;
 using WelraRia.Agent.Firma;
@@ -41,6 +42,19 @@ namespace WelraRia.Agent.Tests.Firma
                 // Senza controllo di presenza la chiave non si apre: presenza indeterminata.
                 Assert.All(CertificatiFirma.Elenca(DateTime.UtcNow, ModalitaChiave.PreferisciCng, _ => false),
                            p => Assert.Equal(PresenzaChiave.Indeterminata, p.Presenza));
+            }
+        }
+
+        [Fact]
+        public void EsaminaSenzaMagazzinoPersonaleNonProponeNulla()
+        {
+            using (new Carta())
+            {
+                // Sotto Mono il magazzino personale nasce col primo certificato aggiunto.
+                var magazzino = Path.Combine(Environment.GetEnvironmentVariable("XDG_CONFIG_HOME"), ".mono", "certs", "My");
+                if (Directory.Exists(magazzino)) Directory.Delete(magazzino, true);
+
+                Assert.Empty(CertificatiFirma.Esamina(DateTime.UtcNow).Proposti);
             }
         }
     }

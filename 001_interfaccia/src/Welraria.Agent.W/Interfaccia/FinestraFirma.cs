@@ -729,7 +729,12 @@ namespace WelraRia.Agent.Interfaccia
             if (pagina is null || pagina.Scheme != Uri.UriSchemeHttps) return;
             try
             {
+#if MONO
+                // Mono non passa un indirizzo a xdg-open con la shell: lo si avvia senza attenderlo.
+                using Process? processo = Process.Start(new ProcessStartInfo("xdg-open", "\"" + pagina.AbsoluteUri + "\"") { UseShellExecute = false });
+#else
                 using Process? processo = Process.Start(new ProcessStartInfo(pagina.AbsoluteUri) { UseShellExecute = true });
+#endif
             }
             catch (Exception e) when (e is Win32Exception or InvalidOperationException)
             {

@@ -46,7 +46,12 @@ public static class CertificatiFirma
         var senzaChiave = 0;
         using (var magazzino = new X509Store(StoreName.My, StoreLocation.CurrentUser))
         {
+#if MONO
+            // Sotto Mono il magazzino personale esiste solo dopo il primo certificato: ReadOnly lo da' vuoto.
+            magazzino.Open(OpenFlags.ReadOnly);
+#else
             magazzino.Open(OpenFlags.OpenExistingOnly);
+#endif
             foreach (var certificato in magazzino.Certificates)
             {
                 var elencato = Esamina(certificato, adessoUtc, modalita, controllaPresenza,
