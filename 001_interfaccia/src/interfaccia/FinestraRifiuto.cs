@@ -28,6 +28,7 @@ namespace WelraRia.Agent.Interfaccia
             motivo = Costruzione.Aggiungi(pagina, new TextBox
             {
                 Multiline = true,
+                AcceptsReturn = true,
                 Height = 80,
                 Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right,
                 AccessibleName = "Motivo del rifiuto",

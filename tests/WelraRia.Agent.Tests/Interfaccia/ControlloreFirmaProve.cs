@@ -108,6 +108,41 @@ namespace WelraRia.Agent.Tests.Interfaccia
         }
 
         [Fact]
+        public async Task ApreLaCopiaDelDocumentoConVirgoletteNelNome()
+        {
+            // xdg-mime e xdg-open finti, primi nel PATH: xdg-open annota un argomento per riga.
+            var cartella = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
+            File.WriteAllText(Path.Combine(cartella, "xdg-mime"), "#!/bin/sh\necho mupdf.desktop\n");
+            File.WriteAllText(Path.Combine(cartella, "xdg-open"), "#!/bin/sh\nprintf '%s\\n' \"$@\" > \"$0.tmp\"; mv \"$0.tmp\" \"$0.argomenti\"\n");
+            System.Diagnostics.Process.Start("chmod", "+x \"" + cartella + "/xdg-mime\" \"" + cartella + "/xdg-open\"").WaitForExit();
+            var path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", cartella + ":" + path);
+            try
+            {
+                using (var altro = new GatewayProva(("Verbale \"assemblea\".pdf", Documento)))
+                {
+                    altro.Avvia();
+                    var controllore = Nuovo(new PartenzaFirma(
+                        LinkFirma.Analizza(altro.Link), new VoceGateway(altro.Alias, new Uri(altro.Indirizzo)), null));
+                    await controllore.AvviaAsync();
+                    await controllore.ContinuaAsync(vista.Certificati.Voci[0]);
+
+                    Assert.Null(controllore.ApriDocumento(1));
+                    var argomenti = Path.Combine(cartella, "xdg-open.argomenti");
+                    for (var i = 0; i < 250 && !File.Exists(argomenti); i++) await Task.Delay(20);
+                    var aperto = File.ReadAllLines(argomenti).Single();
+                    Assert.Equal("Verbale \"assemblea\".pdf", Path.GetFileName(aperto));
+                    Assert.Equal(Documento, File.ReadAllBytes(aperto).Take(Documento.Length));
+                }
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PATH", path);
+                Directory.Delete(cartella, true);
+            }
+        }
+
+        [Fact]
         public async Task GatewayGiuPoiRiprova()
         {
             var controllore = await AvviaAsync();

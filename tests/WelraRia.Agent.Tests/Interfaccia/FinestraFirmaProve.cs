@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading;
@@ -48,17 +49,48 @@ namespace WelraRia.Agent.Tests.Interfaccia
             }
         }
 
+        [Fact]
+        public void InvioNelMotivoDelRifiutoVaACapoSenzaRifiutare()
+        {
+            SulFiloGrafico(() =>
+            {
+                using (var finestra = new FinestraRifiuto())
+                {
+                    finestra.Show();
+                    TextBox motivo = Controlli(finestra).OfType<TextBox>().Single();
+                    motivo.Focus();
+                    var invio = Message.Create(motivo.Handle, 0x0100 /* WM_KEYDOWN */, (IntPtr)Keys.Enter, IntPtr.Zero);
+                    motivo.PreProcessMessage(ref invio);
+                    Assert.Equal(DialogResult.None, finestra.DialogResult);
+                }
+            });
+        }
+
+        // Mono lega i seguiti degli await al primo filo grafico del processo: le prove ne usano uno solo.
+        private static readonly BlockingCollection<Action> DaEseguire = AvviaFiloGrafico();
+
+        private static BlockingCollection<Action> AvviaFiloGrafico()
+        {
+            var coda = new BlockingCollection<Action>();
+            var filo = new Thread(() => { foreach (Action azione in coda.GetConsumingEnumerable()) azione(); }) { IsBackground = true };
+            filo.SetApartmentState(ApartmentState.STA);
+            filo.Start();
+            return coda;
+        }
+
         private static void SulFiloGrafico(Action azione)
         {
             Exception errore = null;
-            var filo = new Thread(() =>
+            using (var fatto = new ManualResetEventSlim())
             {
-                try { azione(); }
-                catch (Exception e) { errore = e; }
-            });
-            filo.SetApartmentState(ApartmentState.STA);
-            filo.Start();
-            filo.Join();
+                DaEseguire.Add(() =>
+                {
+                    try { azione(); }
+                    catch (Exception e) { errore = e; }
+                    finally { fatto.Set(); }
+                });
+                fatto.Wait();
+            }
             if (errore != null) throw new Exception("Sul filo grafico", errore);
         }
 

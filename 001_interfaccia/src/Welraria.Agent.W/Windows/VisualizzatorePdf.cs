@@ -42,7 +42,9 @@ namespace WelraRia.Agent.Windows
                         return EsitoApertura.NessunLettore;
                     }
                 }
-                using (Process.Start(new ProcessStartInfo("xdg-open", "\"" + percorso + "\"") { UseShellExecute = false }))
+                // Mono divide gli argomenti come la shell: fra le virgolette \ e " del nome vanno protetti.
+                using (Process.Start(new ProcessStartInfo("xdg-open",
+                    "\"" + percorso.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"") { UseShellExecute = false }))
                 {
                 }
 #else
