@@ -1,7 +1,7 @@
 // SOSTITUTO DI WINDOWS (crypt32.dll, ncrypt.dll, advapi32.dll) E DELLA SMART CARD
 //
 // Non e' Windows: e' un sostituto per Linux/Mono delle sole funzioni che chiamano le
-// dichiarazioni di 003_Firma/.../Nativo/Nativo.cs, con la crittografia vera di OpenSSL.
+// dichiarazioni di src/WelraRia.Agent.Firma/Nativo/Nativo.cs, con la crittografia vera di OpenSSL.
 // La "carta" e' la cartella indicata da WELRARIA_CARTA, con coppie <nome>.cer (DER) e
 // <nome>.key (PKCS#8 PEM); <nome>.capi, se c'e', dice che la chiave e' registrata con un
 // CSP (CAPI), altrimenti con un KSP (CNG). Un certificato del magazzino il cui DER e' un
