@@ -50,10 +50,10 @@ namespace WelraRia.Agent.Comune
             if (string.IsNullOrEmpty(dichiarato)) return ConfrontoCodiceFiscale.NonDichiarato;
             if (candidati.Count == 0) return ConfrontoCodiceFiscale.AssenteNelCertificato;
 
-            string? da = SoloAscii(dichiarato) ? dichiarato.ToUpperInvariant() : null;
+            string? maiuscolo = SoloAscii(dichiarato) ? dichiarato.ToUpperInvariant() : null;
             foreach (string candidato in candidati)
             {
-                if (da != null && string.Equals(candidato, da, StringComparison.Ordinal))
+                if (maiuscolo != null && string.Equals(candidato, maiuscolo, StringComparison.Ordinal))
                 {
                     return ConfrontoCodiceFiscale.Uguale;
                 }

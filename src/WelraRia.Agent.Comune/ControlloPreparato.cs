@@ -104,8 +104,8 @@ namespace WelraRia.Agent.Comune
                 if (inizio < lunghezzaOriginale || !SintassiPdf.Presente(pdf, inizio, SintassiPdf.Contents))
                     throw Blocca(MotivoBlocco.SegnapostoNonInContents);
 
-                bool aperturaInA;
-                if (SintassiPdf.ContaContentsEsadecimali(pdf, lunghezzaOriginale, pdf.Length, inizioSegnaposto, out aperturaInA) != 1 || !aperturaInA)
+                bool aperturaNelSegnaposto;
+                if (SintassiPdf.ContaContentsEsadecimali(pdf, lunghezzaOriginale, pdf.Length, inizioSegnaposto, out aperturaNelSegnaposto) != 1 || !aperturaNelSegnaposto)
                     throw Blocca(MotivoBlocco.ContentsNonUnico);
             }
 
@@ -136,23 +136,23 @@ namespace WelraRia.Agent.Comune
 
             private byte[] ControllaImpronte(byte[] messageDigest)
             {
-                byte[] all, contenuto;
-                using (var totale = Impronte.NuovoSha256())
+                byte[] improntaTesta, contenuto;
+                using (var testa = Impronte.NuovoSha256())
                 using (var senzaContents = Impronte.NuovoSha256())
                 {
                     const int buffer = 1024 * 1024;
                     for (var pos = 0; pos < lunghezzaOriginale; pos += buffer)
                     {
                         var len = Math.Min(buffer, lunghezzaOriginale - pos);
-                        totale.AppendData(pdf, pos, len);
+                        testa.AppendData(pdf, pos, len);
                         senzaContents.AppendData(pdf, pos, len);
                     }
                     Impronte.Aggiungi(senzaContents, pdf, lunghezzaOriginale, inizioSegnaposto);
                     Impronte.Aggiungi(senzaContents, pdf, fineSegnaposto, pdf.Length);
-                    all = totale.GetHashAndReset();
+                    improntaTesta = testa.GetHashAndReset();
                     contenuto = senzaContents.GetHashAndReset();
                 }
-                if (!originale.Uguale(lunghezzaOriginale, all)) throw Blocca(MotivoBlocco.OriginaleNonInTesta);
+                if (!originale.Uguale(lunghezzaOriginale, improntaTesta)) throw Blocca(MotivoBlocco.OriginaleNonInTesta);
                 if (!OperazioniByte.Uguali(contenuto, messageDigest)) throw Blocca(MotivoBlocco.MessageDigestDiverso);
                 return contenuto;
             }

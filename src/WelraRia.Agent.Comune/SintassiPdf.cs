@@ -44,10 +44,10 @@ namespace WelraRia.Agent.Comune
         /// <summary>
         /// Numero di /Contents seguiti da una stringa hex e se uno di essi apre proprio nel punto indicato.
         /// </summary>
-        public static int ContaContentsEsadecimali(byte[] dati, int inizio, int fine, int inizioSegnaposto, out bool aperturaInA)
+        public static int ContaContentsEsadecimali(byte[] dati, int inizio, int fine, int inizioSegnaposto, out bool aperturaNelSegnaposto)
         {
             var conteggio = 0;
-            aperturaInA = false;
+            aperturaNelSegnaposto = false;
             for (var i = inizio; i <= fine - Contents.Length; i++)
             {
                 if (dati[i] != Contents[0] || !Presente(dati, i, Contents)) continue;
@@ -55,7 +55,7 @@ namespace WelraRia.Agent.Comune
                 while (j < fine && Spazio(dati[j])) j++;
                 if (j >= fine || dati[j] != '<') continue;
                 conteggio++;
-                aperturaInA |= j == inizioSegnaposto;
+                aperturaNelSegnaposto |= j == inizioSegnaposto;
             }
             return conteggio;
         }

@@ -120,9 +120,9 @@ namespace WelraRia.Agent.Comune
             public LetturaAttributi(byte[] derSet) { this.derSet = derSet; }
             public AttributiLetti Leggi()
             {
-                AsnReader scrittore = new AsnReader(derSet, AsnEncodingRules.DER);
-                AsnReader insieme = scrittore.ReadSetOf();
-                scrittore.ThrowIfNotEmpty();
+                AsnReader lettore = new AsnReader(derSet, AsnEncodingRules.DER);
+                AsnReader insieme = lettore.ReadSetOf();
+                lettore.ThrowIfNotEmpty();
                 while (insieme.HasData) LeggiAttributo(insieme.ReadSequence());
 
                 if (!contentType || messageDigest == null || certHash == null || emittente == null || seriale == null) {
@@ -178,14 +178,14 @@ namespace WelraRia.Agent.Comune
                 RichiediFine(signingCertificateV2);
                 if (!certificati.HasData) throw new FirmaBloccataException(MotivoBlocco.SigningCertificateNonValido);
 
-                AsnReader essertCertIDv2 = certificati.ReadSequence();
+                AsnReader essCertIDv2 = certificati.ReadSequence();
                 RichiediFine(certificati);
-                if (essertCertIDv2.PeekTag() != Asn1Tag.PrimitiveOctetString) throw new FirmaBloccataException(MotivoBlocco.HashAlgorithmEsplicito);
-                byte[] hash = essertCertIDv2.ReadOctetString();
-                if (hash.Length != 32 || !essertCertIDv2.HasData) throw new FirmaBloccataException(MotivoBlocco.SigningCertificateNonValido);
+                if (essCertIDv2.PeekTag() != Asn1Tag.PrimitiveOctetString) throw new FirmaBloccataException(MotivoBlocco.HashAlgorithmEsplicito);
+                byte[] hash = essCertIDv2.ReadOctetString();
+                if (hash.Length != 32 || !essCertIDv2.HasData) throw new FirmaBloccataException(MotivoBlocco.SigningCertificateNonValido);
 
-                AsnReader issuerSerial = essertCertIDv2.ReadSequence();
-                RichiediFine(essertCertIDv2);
+                AsnReader issuerSerial = essCertIDv2.ReadSequence();
+                RichiediFine(essCertIDv2);
                 emittente = LeggiGeneralNames(issuerSerial.ReadSequence());
                 seriale = issuerSerial.ReadIntegerBytes().ToArray();
                 RichiediFine(issuerSerial);
@@ -454,7 +454,7 @@ namespace WelraRia.Agent.Comune
         }
         public static string ProvaNormalizza(string codice) {
             if (codice == null || codice.Length != 26) return null;
-            foreach (char testo in codice) if (testo > '\u007f') return null;
+            foreach (char carattere in codice) if (carattere > '\u007f') return null;
             string maiuscolo = codice.ToUpperInvariant();
             foreach (char carattere in maiuscolo) if (Alfabeto.IndexOf(carattere) < 0) return null;
             return UltimiCanonici.IndexOf(maiuscolo[maiuscolo.Length - 1]) >= 0 ? maiuscolo : null;

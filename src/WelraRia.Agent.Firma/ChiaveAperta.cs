@@ -44,12 +44,12 @@ internal sealed class ChiaveAperta : IDisposable
         IntPtr maniglia;
         bool appartiene;
         uint spec;
-        var certificato2 = certificato.Handle;
+        var handle = certificato.Handle;
         var ok = !silenziosa && finestraPadre != IntPtr.Zero
-            ? Crypt32.CryptAcquireCertificatePrivateKey(certificato2,
+            ? Crypt32.CryptAcquireCertificatePrivateKey(handle,
                                                         flag | AcquisisciFinestraPadre,
                                                         ref finestraPadre, out maniglia, out spec, out appartiene)
-            : Crypt32.CryptAcquireCertificatePrivateKey(certificato2, flag, IntPtr.Zero,
+            : Crypt32.CryptAcquireCertificatePrivateKey(handle, flag, IntPtr.Zero,
                                                         out maniglia, out spec, out appartiene);
         var errore = ok ? 0 : Marshal.GetLastWin32Error();
         GC.KeepAlive(certificato);

@@ -532,7 +532,7 @@ namespace WelraRia.Agent.Interfaccia
             {
                 await controllore.AvviaAsync().ConfigureAwait(true);
             }
-            catch (Exception e1) when (Interrotta(e1))
+            catch (Exception errore) when (Interrotta(errore))
             {
                 // La finestra è stata chiusa durante la partenza.
             }
