@@ -54,7 +54,7 @@ namespace WelraRia.Agent.Comune
 
             private void ControllaDimensioni()
             {
-                var dimensione = (long)pdf.Length;
+                var dimensione = pdf.Length;
                 if (documento.DimensioneDichiarata != dimensione)
                     throw Blocca(MotivoBlocco.DimensioneDichiarata);
                 if (dimensione <= lunghezzaOriginale) throw Blocca(MotivoBlocco.OriginaleNonInTesta);
@@ -64,7 +64,7 @@ namespace WelraRia.Agent.Comune
 
             private void ControllaByteRange(IReadOnlyList<long> byteRange)
             {
-                var dimensione = (long)pdf.Length;
+                var dimensione = pdf.Length;
                 if (byteRange.Count != 4) throw Blocca(MotivoBlocco.ByteRangeNonValido);
                 foreach (var v in byteRange)
                     if (v < 0 || v > dimensione) throw Blocca(MotivoBlocco.ByteRangeNonValido);
@@ -83,7 +83,7 @@ namespace WelraRia.Agent.Comune
             /// </remarks>
             private void ControllaSegnaposto()
             {
-                var spazio = (long)fineSegnaposto - inizioSegnaposto - 2;
+                var spazio = fineSegnaposto - inizioSegnaposto - 2;
                 if (spazio % 2 != 0 || spazio < 16384 || spazio > 131072) throw Blocca(MotivoBlocco.SegnapostoFuoriLimiti);
                 if (pdf[inizioSegnaposto] != '<' || pdf[fineSegnaposto - 1] != '>') throw Blocca(MotivoBlocco.SegnapostoNonValido);
                 for (var i = inizioSegnaposto + 1; i < fineSegnaposto - 1; i++)
@@ -140,10 +140,9 @@ namespace WelraRia.Agent.Comune
                 using (var testa = Impronte.NuovoSha256())
                 using (var senzaContents = Impronte.NuovoSha256())
                 {
-                    const int buffer = 1024 * 1024;
-                    for (var pos = 0; pos < lunghezzaOriginale; pos += buffer)
+                    for (var pos = 0; pos < lunghezzaOriginale; pos += Impronte.Blocco)
                     {
-                        var len = Math.Min(buffer, lunghezzaOriginale - pos);
+                        var len = Math.Min(Impronte.Blocco, lunghezzaOriginale - pos);
                         testa.AppendData(pdf, pos, len);
                         senzaContents.AppendData(pdf, pos, len);
                     }

@@ -17,7 +17,7 @@ namespace WelraRia.Agent.Comune
             if (sha256 == null) throw new ArgumentNullException("sha256");
             if (dimensione < 1 || dimensione > 20 * 1024 * 1024)
                 throw new ArgumentOutOfRangeException("dimensione", "La dimensione dell'originale è fuori dai limiti.");
-            if (sha256.Length != 32) throw new ArgumentException("Lo SHA-256 deve essere di 32 byte.", "sha256");
+            if (sha256.Length != Impronte.LunghezzaSha256) throw new ArgumentException("Lo SHA-256 deve essere di 32 byte.", "sha256");
             Dimensione = dimensione;
             this.sha256 = OperazioniByte.Copia(sha256);
             Sha256Esadecimale = OperazioniByte.Esadecimale(this.sha256);

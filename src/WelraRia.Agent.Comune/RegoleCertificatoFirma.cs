@@ -12,8 +12,7 @@ namespace WelraRia.Agent.Comune
     /// </summary>
     public static class RegoleCertificatoFirma
     {
-        private const System.Security.Cryptography.X509Certificates.X509KeyUsageFlags NonRipudio =
-            System.Security.Cryptography.X509Certificates.X509KeyUsageFlags.NonRepudiation;
+        private const X509KeyUsageFlags NonRipudio = X509KeyUsageFlags.NonRepudiation;
 
         public static ValutazioneCertificato Valuta(X509Certificate2 certificato, DateTime adessoUtc)
         {

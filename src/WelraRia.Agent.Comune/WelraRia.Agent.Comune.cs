@@ -16,7 +16,7 @@ namespace WelraRia.Agent.Comune
         {
             if (messageDigest == null) throw new ArgumentNullException("messageDigest");
             if (certificato == null) throw new ArgumentNullException("certificato");
-            if (messageDigest.Length != 32) throw new ArgumentException("Il messageDigest deve essere uno SHA-256 di 32 byte.", "messageDigest");
+            if (messageDigest.Length != Impronte.LunghezzaSha256) throw new ArgumentException("Il messageDigest deve essere uno SHA-256 di 32 byte.", "messageDigest");
             if (certificato.Algoritmo == AlgoritmoFirma.NonAmmesso) throw new FirmaBloccataException(MotivoBlocco.AlgoritmoNonAmmesso);
 
             AsnWriter scrittore = new AsnWriter(AsnEncodingRules.DER);
@@ -168,7 +168,7 @@ namespace WelraRia.Agent.Comune
             {
                 if (valori.PeekTag() != Asn1Tag.PrimitiveOctetString) throw new FirmaBloccataException(MotivoBlocco.MessageDigestNonValido);
                 byte[] hash = valori.ReadOctetString();
-                if (hash.Length != 32) throw new FirmaBloccataException(MotivoBlocco.MessageDigestNonValido);
+                if (hash.Length != Impronte.LunghezzaSha256) throw new FirmaBloccataException(MotivoBlocco.MessageDigestNonValido);
                 return hash;
             }
             private void LeggiSigningCertificateV2(AsnReader valori)
@@ -182,7 +182,7 @@ namespace WelraRia.Agent.Comune
                 RichiediFine(certificati);
                 if (essCertIDv2.PeekTag() != Asn1Tag.PrimitiveOctetString) throw new FirmaBloccataException(MotivoBlocco.HashAlgorithmEsplicito);
                 byte[] hash = essCertIDv2.ReadOctetString();
-                if (hash.Length != 32 || !essCertIDv2.HasData) throw new FirmaBloccataException(MotivoBlocco.SigningCertificateNonValido);
+                if (hash.Length != Impronte.LunghezzaSha256 || !essCertIDv2.HasData) throw new FirmaBloccataException(MotivoBlocco.SigningCertificateNonValido);
 
                 AsnReader issuerSerial = essCertIDv2.ReadSequence();
                 RichiediFine(essCertIDv2);
@@ -317,7 +317,7 @@ namespace WelraRia.Agent.Comune
         public static void Verifica(X509Certificate2 certificato, byte[] improntaSha256, byte[] firma, int? documento = null)
         {
             if (certificato == null) throw new ArgumentNullException("certificato");
-            if (improntaSha256 == null || improntaSha256.Length != 32) throw new ArgumentException("L'impronta deve essere uno SHA-256 di 32 byte.", "improntaSha256");
+            if (improntaSha256 == null || improntaSha256.Length != Impronte.LunghezzaSha256) throw new ArgumentException("L'impronta deve essere uno SHA-256 di 32 byte.", "improntaSha256");
             if (firma == null) throw new ArgumentNullException("firma");
 
             InfoCertificato info = InfoCertificato.Da(certificato);
@@ -447,7 +447,7 @@ namespace WelraRia.Agent.Comune
         private const int ByteCasuali = 16;
         public static string Genera() {
             byte[] dati = new byte[ByteCasuali];
-            using (System.Security.Cryptography.RandomNumberGenerator casuale = System.Security.Cryptography.RandomNumberGenerator.Create()) {
+            using (RandomNumberGenerator casuale = RandomNumberGenerator.Create()) {
                 casuale.GetBytes(dati);
             }
             return Codifica(dati);

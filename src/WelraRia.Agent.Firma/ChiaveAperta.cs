@@ -9,7 +9,7 @@ using WelraRia.Agent.Firma.Nativo;
 // una maniglia NCrypt per le chiavi CNG, oppure un contesto CAPI col suo keySpec.
 internal sealed class ChiaveAperta : IDisposable
 {
-    private const int ErroreGenerico = unchecked((int)0x80004005);
+    public const int ErroreGenerico = unchecked((int)0x80004005);
 
     private const uint AcquisisciUsaInfoProvider = 0x00000002;
     private const uint AcquisisciSenzaRiparazione = 0x00000008;

@@ -179,7 +179,7 @@ public static class FirmatarioWindows
 
     private static ErroreCarta ErroreWin32(int errore, int documento)
     {
-        var normalizzato = errore == 0 ? unchecked((int)0x80004005)
+        var normalizzato = errore == 0 ? ChiaveAperta.ErroreGenerico
                                        : TraduzioneErroriCarta.Normalizza(errore);
         return new ErroreCarta(TraduzioneErroriCarta.Codice(normalizzato),
                                normalizzato, documento: documento);

@@ -148,7 +148,7 @@ namespace WelraRia.Agent.Nucleo.Firma
         {
             try
             {
-                var nome = certificato.GetNameInfo(System.Security.Cryptography.X509Certificates.X509NameType.SimpleName, emittente);
+                var nome = certificato.GetNameInfo(X509NameType.SimpleName, emittente);
                 return string.IsNullOrWhiteSpace(nome) ? "(senza nome)" : nome;
             }
             catch (System.Security.Cryptography.CryptographicException) { return "(senza nome)"; }

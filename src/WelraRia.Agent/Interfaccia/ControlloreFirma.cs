@@ -363,7 +363,7 @@ namespace WelraRia.Agent.Interfaccia
                 Vista.Attiva();
 
                 var cronometro = System.Diagnostics.Stopwatch.StartNew();
-                var tempi = new Nucleo.Diagnostica.TempiDocumenti(registro, totale);
+                var tempi = new TempiDocumenti(registro, totale);
 
                 try
                 {

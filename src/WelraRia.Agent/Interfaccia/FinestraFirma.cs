@@ -643,7 +643,7 @@ namespace WelraRia.Agent.Interfaccia
             if (voce is null)
             {
                 Stato(TestiInterfaccia.Errore("Scegli un certificato dall'elenco."), RuoloTema.Errore);
-                (richiestaCertificati.Controls.Count > 0 ? richiestaCertificati.Controls[0] : (Control)richiestaAggiorna).Focus();
+                (richiestaCertificati.Controls.Count > 0 ? richiestaCertificati.Controls[0] : richiestaAggiorna).Focus();
                 return;
             }
             VoceCertificato scelto = voce;
