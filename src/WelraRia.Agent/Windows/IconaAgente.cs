@@ -1,4 +1,6 @@
+using System;
 using System.Drawing;
+using System.Runtime.InteropServices;
 
 namespace WelraRia.Agent.Windows
 {
@@ -25,8 +27,22 @@ namespace WelraRia.Agent.Windows
         {
             using (var immagine = (Bitmap)Immagine(32))
             {
-                return Icon.FromHandle(immagine.GetHicon());
+                IntPtr maniglia = immagine.GetHicon();
+                using (Icon prestata = Icon.FromHandle(maniglia))
+                {
+                    var icona = (Icon)prestata.Clone();
+                    DistruggiIcona(maniglia);
+                    return icona;
+                }
             }
         }
+
+#if MONO
+        // Sotto Mono la maniglia di GetHicon è un'immagine di libgdiplus.
+        [DllImport("gdiplus.dll", EntryPoint = "GdipDisposeImage")]
+#else
+        [DllImport("user32.dll", EntryPoint = "DestroyIcon")]
+#endif
+        private static extern int DistruggiIcona(IntPtr maniglia);
     }
 }
