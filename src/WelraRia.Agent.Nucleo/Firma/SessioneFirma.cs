@@ -76,8 +76,17 @@ namespace WelraRia.Agent.Nucleo.Firma
             CancellationToken token)
         {
             var client = new HttpClient { BaseAddress = voce.Indirizzo };
-            var esito = Leggi<SessioneAgente>(await ChiamaAsync(client, opzioni?.Registro, HttpMethod.Post, "agente/sessioni",
-                JsonContratto.ScriviUtf8(new AperturaSessione { Codice = link.Codice }), token).ConfigureAwait(false));
+            Esito<SessioneAgente> esito;
+            try
+            {
+                esito = Leggi<SessioneAgente>(await ChiamaAsync(client, opzioni?.Registro, HttpMethod.Post, "agente/sessioni",
+                    JsonContratto.ScriviUtf8(new AperturaSessione { Codice = link.Codice }), token).ConfigureAwait(false));
+            }
+            catch (OperationCanceledException)
+            {
+                client.Dispose();
+                throw;
+            }
             if (!esito.Riuscito)
             {
                 client.Dispose();
